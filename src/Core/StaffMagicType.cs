@@ -1,0 +1,9 @@
+namespace MagicStaffTweaker.Core
+{
+    public enum StaffMagicType
+    {
+        Elemental,
+        BloodMagic,
+        NorthernVengeance
+    }
+}
