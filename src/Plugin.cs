@@ -834,6 +834,8 @@ namespace MagicStaffTweaker
                 SetField(attack, "m_chainMinTargets", ChainMinTargets);
                 SetField(attack, "m_chainAttackMaxTime", ChainAttackMaxTime);
                 SetField(attack, "m_attackChainLevels", AttackChainLevels);
+                foreach (var field in GraphFields) field.Restore();
+                foreach (var field in SummonGraphFields) field.Restore();
             }
 
 
