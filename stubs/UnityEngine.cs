@@ -108,8 +108,6 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
     public class MonoBehaviour : Component
@@ -118,10 +116,6 @@ namespace UnityEngine
 
     public struct Vector3
     {
-        public float x;
-        public float y;
-        public float z;
-
         public static Vector3 zero => new Vector3();
     }
 

@@ -11,7 +11,7 @@ namespace MagicStaffTweaker.Tests
     /// <summary>One test a job, each starting the plugin as the host does.</summary>
     public class JobTests
     {
-        private static bool Patched(Plugin plugin)
+        private static bool Patched()
         {
             return Harmony.GetPatchInfo(AccessTools.Method(typeof(Attack), nameof(Attack.ModifyDamage)))?.Owners.Contains(Plugin.Guid) == true;
         }
@@ -20,11 +20,11 @@ namespace MagicStaffTweaker.Tests
         public void LoadBindsSettingsHooksThePrefabEventAndPatches()
         {
             using var host = new Host();
-            var plugin = host.Load();
+            host.Load();
             Assert.Contains("[Info   :Magic Staff Tweaker] Magic Staff Tweaker 2.2.6 loaded. 12 vanilla staffs registered.", host.Log.ToString());
             Assert.Equal(1, host.Setting<int>("Dead Raiser", "Summons Per Cast").Value);
             Assert.Equal(0, host.Setting<int>("Internal", "UI Vanilla Defaults Revision").Value);
-            Assert.True(Patched(plugin));
+            Assert.True(Patched());
             var staff = Staff("StaffFireball");
             PrefabManager.Instance.AddPrefab(staff);
             PrefabManager.RaiseVanillaPrefabsAvailable();
@@ -233,9 +233,9 @@ namespace MagicStaffTweaker.Tests
         public void UnloadUnhooksTheEventAndRemovesThePatches()
         {
             var host = new Host();
-            var plugin = host.Load();
+            host.Load();
             host.Dispose();
-            Assert.False(Patched(plugin));
+            Assert.False(Patched());
             var staff = Staff("StaffFireball");
             PrefabManager.Instance.AddPrefab(staff);
             PrefabManager.RaiseVanillaPrefabsAvailable();
