@@ -134,17 +134,12 @@ namespace BepInEx.Configuration
                         if (tag?.GetType().GetProperty("Description")?.GetValue(tag) is string shown) description = shown;
                     }
                     if (!string.IsNullOrEmpty(description)) lines.Add("## " + description);
-                    lines.Add($"{entry.Key} = {Format(entry.BoxedValue)}");
+                    lines.Add($"{entry.Key} = {Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture)}");
                     lines.Add(string.Empty);
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
             File.WriteAllLines(ConfigFilePath, lines);
-        }
-
-        private static string Format(object value)
-        {
-            return value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         private static object Parse(string text, Type type)

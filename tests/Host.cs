@@ -34,12 +34,11 @@ namespace MagicStaffTweaker.Tests
         public Plugin Load() => Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
         /// <summary>Loads the plugin, registers the staffs and raises the prefab event.</summary>
-        public Host Start(params GameObject[] staffs)
+        public void Start(params GameObject[] staffs)
         {
             Load();
             foreach (var staff in staffs) PrefabManager.Instance.AddPrefab(staff);
             PrefabManager.RaiseVanillaPrefabsAvailable();
-            return this;
         }
 
         /// <summary>The bound setting (binding again gives the plugin's entry).</summary>
