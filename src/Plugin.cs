@@ -1346,7 +1346,8 @@ namespace MagicStaffTweaker
                 Init(ProjectileCount, DisplayName == "Dundr" || DisplayName == "Staff of Fracturing" ? 12 : baseline.PrimaryAttack.Projectiles, forceReset);
                 Init(ProjectileAccuracyMin, baseline.PrimaryAttack.ProjectileAccuracyMin, forceReset);
                 InitGraph(baseline.PrimaryAttack.GraphFields, "Aoe", "m_radius", ExplosionRadius, forceReset);
-                InitGraph(baseline.PrimaryAttack.GraphFields, "EffectArea", "m_radius", ExplosionRadius, forceReset);
+                // An EffectArea radius is looked up only where no Aoe radius made the entry visible.
+                if (!baseline.PrimaryAttack.GraphFields.Exists(f => f.ComponentTypeName == "Aoe" && f.FieldName == "m_radius")) InitGraph(baseline.PrimaryAttack.GraphFields, "EffectArea", "m_radius", ExplosionRadius, forceReset);
                 InitGraph(baseline.PrimaryAttack.GraphFields, "StatusEffect", "m_duration", StatusEffectDuration, forceReset);
                 // The Staff of Protection uses fixed defaults instead of the captured shield
                 // fields.

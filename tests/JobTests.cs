@@ -35,7 +35,7 @@ namespace MagicStaffTweaker.Tests
         public void FirstStartFillsUnsavedSettingsWithVanillaNumbersAndSaves()
         {
             using var host = new Host("[Staff of Frost]\nCooldown = 0.25\n");
-            host.Start(Staff("StaffIceShards", p => p.AddComponent<StatusEffect>().m_duration = 6), Staff("StaffShield", p => p.AddComponent<SE_Shield>()));
+            host.Start(Staff("StaffIceShards", p => p.AddComponent<StatusEffect>().m_duration = 6), Staff("StaffShield", p => p.AddComponent<SE_Shield>()), Staff("StaffClusterbomb", p => p.AddComponent<Aoe>().m_radius = 2));
             string log = host.Log.ToString(), file = File.ReadAllText(host.ConfigPath);
             Assert.Contains("[Warning:Magic Staff Tweaker] Could not find vanilla staff prefab 'StaffFireball'.", log);
             Assert.Contains("Initialized missing configuration defaults while preserving saved values.", log);
@@ -44,6 +44,7 @@ namespace MagicStaffTweaker.Tests
             Assert.Equal(0.25f, host.Setting<float>("Staff of Frost", "Cooldown").Value);
             Assert.Equal(5, host.Setting<float>("Staff of Frost", "Eitr Cost").Value);
             Assert.True(Browsable(host.Setting<float>("Staff of Frost", "Status Effect Duration")));
+            Assert.True(Browsable(host.Setting<float>("Staff of Fracturing", "Explosion / AOE Radius")));
             // The shield is an SE_Shield, not a StatusEffect: no vanilla duration, so the entry is hidden.
             Assert.False(Browsable(host.Setting<float>("Staff of Protection", "Status Effect Duration")));
         }
