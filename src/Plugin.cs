@@ -1768,7 +1768,7 @@ namespace MagicStaffTweaker
                 // A setting counts as saved only if its section and key were in the file read in
                 // Awake. Unsaved settings are marked Uninitialized, so InitializeVanillaValues may
                 // overwrite them with the captured vanilla number.
-                bool savedValexists = Plugin._instance?._savedSettingKeys.Contains(ConfigPersistence.Key(section, key)) == true;
+                bool savedValueExists = Plugin._instance?._savedSettingKeys.Contains(ConfigPersistence.Key(section, key)) == true;
                 // The bound default is clamped into the same range the entry enforces. For
                 // example, the -1 default of a multiplier becomes 0 (range 0..5), and of a chance
                 // becomes 0 (range 0..1).
@@ -1779,7 +1779,7 @@ namespace MagicStaffTweaker
                 var ui = visible ? new ConfigurationManagerAttributes { Browsable = true, Description = description } : hidden;
                 var configDescription = new ConfigDescription(description, restrictedRange, ui);
                 var value = config.Bind(section, key, selectableDefault, configDescription);
-                return new TuningFloat(mode, value, !savedValexists, ui, description, visible);
+                return new TuningFloat(mode, value, !savedValueExists, ui, description, visible);
             }
 
             private static TuningInt TuneInt(ConfigFile config, string section, string key, int defaultValue, string description)
@@ -1797,14 +1797,14 @@ namespace MagicStaffTweaker
                 else if (key == "Projectile Max Bounces") range = new AcceptableValueRange<int>(0, 20);
                 // Summons Per Cast needs no clamp, because its default of 1 already lies in 1..20.
                 // Chain ints keep their -1 default and have no range.
-                bool savedValexists = Plugin._instance?._savedSettingKeys.Contains(ConfigPersistence.Key(section, key)) == true;
+                bool savedValueExists = Plugin._instance?._savedSettingKeys.Contains(ConfigPersistence.Key(section, key)) == true;
                 int selectableDefault = key == "Projectile Count" ? Math.Max(1, Math.Min(50, defaultValue)) :
                     key == "Summon Max Spawns" ? Math.Max(1, Math.Min(20, defaultValue)) :
                     key == "Projectile Max Bounces" ? Math.Max(0, Math.Min(20, defaultValue)) : defaultValue;
                 var ui = visible ? new ConfigurationManagerAttributes { Browsable = true, Description = description } : hidden;
                 var configDescription = new ConfigDescription(description, range, ui);
                 var value = config.Bind(section, key, selectableDefault, configDescription);
-                return new TuningInt(mode, value, !savedValexists, ui, description, visible);
+                return new TuningInt(mode, value, !savedValueExists, ui, description, visible);
             }
 
             /// <summary>
