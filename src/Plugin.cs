@@ -856,9 +856,7 @@ namespace MagicStaffTweaker
                 }
                 while (queue.Count > 0)
                 {
-                    var visit = queue.Dequeue();
-                    var root = visit.root;
-                    int depth = visit.depth;
+                    var (root, depth) = queue.Dequeue();
                     if (root == null || !visitedObjects.Add(root.GetInstanceID())) continue;
                     // If any Character under this object does not belong to this staff, or no
                     // staff prefab was given, the whole object is skipped. Nothing is collected
@@ -940,9 +938,7 @@ namespace MagicStaffTweaker
 
                 while (queue.Count > 0)
                 {
-                    var visit = queue.Dequeue();
-                    var current = visit.root;
-                    int depth = visit.depth;
+                    var (current, depth) = queue.Dequeue();
                     if (current == null || !visitedObjects.Add(current.GetInstanceID())) continue;
                     foreach (var component in current.GetComponentsInChildren<Component>(true))
                     {
